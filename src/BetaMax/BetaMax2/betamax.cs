@@ -595,7 +595,7 @@ namespace betamax
                     }
 
                     //Temp for Sortierung
-                    string src = String.Format("{0}|{1}|{2}|{3}|{4}", stringKeyClean, menu_auswahl.Value, Math.Round(double.Parse(Regex.Replace(container, "free\\*", "0.00", RegexOptions.IgnoreCase).Replace(".", ",")), 2), Regex.Replace(container, "free\\*", "0.00", RegexOptions.IgnoreCase), url);
+                    string src = String.Format("{0}|{1}|{2}|{3}|{4}", stringKeyClean, menu_auswahl.Value, Math.Round(double.Parse(Regex.Replace(container, "free\\*", "0.00", RegexOptions.IgnoreCase).Replace(".", ","), new System.Globalization.CultureInfo("de-DE")), 2), Regex.Replace(container, "free\\*", "0.00", RegexOptions.IgnoreCase), url);
                     src = src.Replace("|0|", "|0,00|");
                     sort.Add(src, url);
                 }

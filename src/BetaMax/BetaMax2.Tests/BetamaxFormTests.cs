@@ -10,11 +10,11 @@ using Xunit;
 namespace betamax.Tests
 {
     // Die Formular-Tests laufen nacheinander: WinForms unter Mono will einen UI-Thread.
-    public class BetamaxFormTests : IClassFixture<RatesServer>, IDisposable
+    public class BetamaxFormTests : IClassFixture<StandIns>, IDisposable
     {
         private readonly betamax form = new betamax();
 
-        public BetamaxFormTests(RatesServer server)
+        public BetamaxFormTests(StandIns standIns)
         {
             form.Show(); // Load lädt die Tarifseiten
         }

@@ -8,12 +8,12 @@ using System.Threading;
 namespace betamax.Tests
 {
     // Startet den Stand-in der Tarifseiten (stubs/rates_server.py) auf einem freien Port
-    // und leitet alle WebClient-Abfragen über ihn.
-    public sealed class RatesServer : IDisposable
+    // und leitet alle WebClient-Abfragen über ihn; ALSA bekommt die Null-Soundkarte aus stubs/alsa.
+    public sealed class StandIns : IDisposable
     {
         private readonly Process server;
 
-        public RatesServer()
+        public StandIns()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -37,6 +37,9 @@ namespace betamax.Tests
                 }
             }
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", port);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(dir, "stubs"));
+            // Monos WebClient wartet synchron auf Arbeit im Thread-Pool: Threads für alle 66 Abfragen von sites()
+            ThreadPool.SetMinThreads(70, 70);
         }
 
         public void Dispose()

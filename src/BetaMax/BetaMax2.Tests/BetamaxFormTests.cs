@@ -26,6 +26,7 @@ namespace betamax.Tests
 
         [Theory]
         [InlineData("Mobile", "Albania")]
+        [InlineData("Landline", "United Kingdom (main)")]
         [InlineData("Landline", "France")]
         public void CheckListsEveryProviderCheapestFirst(string type, string country)
         {

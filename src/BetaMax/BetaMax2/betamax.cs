@@ -574,7 +574,7 @@ namespace betamax
                     if (menu_auswahl.Key.EndsWith("2")) stringKeyClean = stringKeyClean.Replace("2", "").Trim();
                     if (source.Contains(stringKeyClean)) stringKeyFull = stringKeyClean;
                     else stringKeyFull = stringKeyClean.Substring(0, 6);
-                    String regex = String.Format(@"class=""column-country"">(<a\shref=""/cheap-calls-to-{0}"">)?{0}.*?column-rate"">.*?<", stringKeyFull);
+                    String regex = String.Format(@"class=""column-country"">(<a\shref=""/cheap-calls-to-{0}"">)?{0}.*?column-rate"">.*?<", Regex.Escape(stringKeyFull));
 
                     //Get site rates
                     MatchCollection col = Regex.Matches(source, regex, RegexOptions.IgnoreCase | RegexOptions.Singleline);

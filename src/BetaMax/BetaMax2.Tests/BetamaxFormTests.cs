@@ -41,6 +41,82 @@ namespace betamax.Tests
             Assert.Equal(rates.OrderBy(rate => rate), rates);
         }
 
+        [Fact]
+        public void SpaceAddsCriteriaAndCheckRanksProvidersByTheirAverage()
+        {
+            Select("Landline", "Germany");
+            Press("lstCountry", Keys.Space);
+            Select("Mobile", "Germany");
+            Press("lstCountry", Keys.Space);
+            Select("Mobile", "Albania");
+            Press("lstCountry", Keys.Space);
+            Check();
+
+            List<string> lines = Results();
+            Assert.Equal(3 * 66, lines.Count);
+            List<double> averages = new List<double>();
+            for (int i = 0; i < lines.Count; i += 3)
+            {
+                List<string> provider = lines.GetRange(i, 3);
+                Assert.Single(provider.Select(Host).Distinct());
+                Assert.Equal(new[] { "Albania/Mobile", "Germany/Landline", "Germany/Mobile" }, provider.Select(line => line.Substring(line.IndexOf('/') + 1).TrimEnd(')')));
+                averages.Add(provider.Select(line => Math.Round(Rate(line), 2)).Average()); // gemittelt werden die auf Cent gerundeten Tarife
+            }
+            Assert.Equal(66, lines.Select(Host).Distinct().Count());
+            Assert.Equal(averages.OrderBy(average => average), averages);
+        }
+
+        [Fact]
+        public void DeleteTakesTheSelectedCriterionOut()
+        {
+            Select("Landline", "Germany");
+            Press("lstCountry", Keys.Space);
+            Select("Mobile", "Germany");
+            Press("lstCountry", Keys.Space);
+            Press("lstCountry", Keys.Delete);
+            Check();
+
+            Assert.Equal(66, Results().Count);
+            Assert.All(Results(), line => Assert.EndsWith("/Germany/Landline)", line));
+        }
+
+        [Fact]
+        public void F3AndCheckAgainStartANewSearch()
+        {
+            Select("Mobile", "Germany");
+            Press("lstCountry", Keys.Space);
+            Select("Mobile", "Albania");
+            Check();
+            Check();
+            AssertNewSearch();
+
+            Check();
+            Assert.Equal(66, Results().Count);
+            Assert.All(Results(), line => Assert.EndsWith("/Afghanistan/Landline)", line));
+            Press("lstResult", Keys.F3);
+            AssertNewSearch();
+        }
+
+        [Fact]
+        public void ExitClosesTheForm()
+        {
+            Field<Button>("btnExit").PerformClick();
+
+            Assert.True(form.IsDisposed);
+        }
+
+        private void AssertNewSearch()
+        {
+            Assert.Empty(Results());
+            Assert.Equal(0, Field<ListBox>("lstSort").SelectedIndex);
+            Assert.Equal(0, Field<ListBox>("lstCountry").SelectedIndex);
+        }
+
+        private void Press(string list, Keys key)
+        {
+            typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Field<ListBox>(list), new object[] { new KeyEventArgs(key) });
+        }
+
         private T Field<T>(string name)
         {
             return (T)typeof(betamax).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);

@@ -6,7 +6,8 @@ reached from here.
 An HTTP proxy on 127.0.0.1: point http_proxy (or WebRequest.DefaultWebProxy) at
 it. A GET of http://HOST/... for a provider of rates.txt renders that provider's
 rate page, computed per request from rates.txt: each country's landline and
-mobile rate times the provider's own factors. Any other host gets 404.
+mobile rate times the provider's own factors; a rate of - is not listed. Any
+other host gets 404.
 
     python3 stubs/rates_server.py [PORT]        (PORT defaults to 8080)
 """
@@ -40,10 +41,12 @@ def rate(value, factor):
 def page(host, factors, countries):
     rows = []
     for name, landline, mobile in countries:
-        rows.append('<tr><td class="column-country"><a href="/cheap-calls-to-%s">%s</a></td>'
-                    '<td class="column-rate">%s</td></tr>' % (name, name, rate(landline, factors[0])))
-        rows.append('<tr><td class="column-country">%s - Mobile</td><td class="column-rate">%s</td></tr>'
-                    % (name, rate(mobile, factors[1])))
+        if landline != "-":
+            rows.append('<tr><td class="column-country"><a href="/cheap-calls-to-%s">%s</a></td>'
+                        '<td class="column-rate">%s</td></tr>' % (name, name, rate(landline, factors[0])))
+        if mobile != "-":
+            rows.append('<tr><td class="column-country">%s - Mobile</td><td class="column-rate">%s</td></tr>'
+                        % (name, rate(mobile, factors[1])))
     return ('<html><head><meta property="og:url" content="http://www.%s/calling_rates/all" /></head>\n'
             '<body><table>\n%s\n</table></body></html>\n' % (host, "\n".join(rows)))
 

@@ -28,7 +28,7 @@ namespace betamax
 
         // Declare Variables
         private System.ComponentModel.IContainer components = null;
-        private List<string> ratesSite = new List<string>();
+        private SynchronizedCollection<string> ratesSite = new SynchronizedCollection<string>();
         private SortedList<string, string> auswahlKriterien = new SortedList<string, string>();
         private SortedList<string, string> sort = new SortedList<string, string>();
         private SortedList<string, string> storniert = new SortedList<string, string>();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -12,7 +13,7 @@ namespace betamax.Tests
     // Die Formular-Tests laufen nacheinander: WinForms unter Mono will einen UI-Thread.
     public class BetamaxFormTests : IClassFixture<StandIns>, IDisposable
     {
-        private readonly betamax form = new betamax();
+        private betamax form = new betamax();
 
         public BetamaxFormTests(StandIns standIns)
         {
@@ -39,6 +40,41 @@ namespace betamax.Tests
             Assert.Equal(66, lines.Select(Host).Distinct().Count());
             List<double> rates = lines.Select(Rate).ToList();
             Assert.Equal(rates.OrderBy(rate => rate), rates);
+        }
+
+        [Fact]
+        public void LoadComparesThePagesItGotWhenOneSiteIsDown()
+        {
+            IWebProxy stub = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new SiteDown(stub, "12voip.com");
+            List<string> messages = new List<string>();
+            Timer closer = new Timer { Interval = 100 };
+            closer.Tick += (sender, e) =>
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(open => !(open is betamax)).ToList())
+                {
+                    messages.Add(box.Text); // Monos MessageBox zeichnet den Text selbst, nur der Titel ist abfragbar
+                    box.Close();
+                }
+            };
+            closer.Start();
+            form.Dispose();
+            form = new betamax();
+            try
+            {
+                form.Show();
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = stub;
+                closer.Dispose();
+            }
+            Select("Mobile", "Albania");
+            Check();
+
+            Assert.Equal(form.Text, Assert.Single(messages));
+            Assert.Equal(65, Results().Count);
+            Assert.DoesNotContain(Results(), line => Host(line) == "12voip.com");
         }
 
         [Fact]
@@ -146,6 +182,31 @@ namespace betamax.Tests
         private static double Rate(string line)
         {
             return double.Parse(line.Split(' ')[0], CultureInfo.InvariantCulture);
+        }
+
+        // Schickt die Abfragen einer Anbieterseite an einen geschlossenen Port, alle anderen an den Stand-in
+        private class SiteDown : IWebProxy
+        {
+            private readonly IWebProxy stub;
+            private readonly string host;
+
+            public SiteDown(IWebProxy stub, string host)
+            {
+                this.stub = stub;
+                this.host = host;
+            }
+
+            public ICredentials Credentials { get; set; }
+
+            public Uri GetProxy(Uri destination)
+            {
+                return destination.Host == host ? new Uri("http://127.0.0.1:1") : stub.GetProxy(destination);
+            }
+
+            public bool IsBypassed(Uri host)
+            {
+                return false;
+            }
         }
     }
 }

@@ -505,7 +505,15 @@ namespace betamax
             btnSearch.Name = "search";
             lstCountry.SelectedIndex = 0;
             lstSort.SelectedIndex = 0;
-            sites();
+            try
+            {
+                sites();
+            }
+            catch (AggregateException ex)
+            {
+                // Die übrigen Seiten sind geladen und werden verglichen
+                MessageBox.Show("Could not load " + ex.InnerExceptions.Count + " of the providers' rate pages; they are left out.", this.Text);
+            }
         }
 
         private void btnSearch_Click(object sender, EventArgs e)

@@ -43,6 +43,22 @@ namespace betamax.Tests
         }
 
         [Fact]
+        public void CheckLeavesOutProvidersWithoutARateForTheCountry()
+        {
+            Select("Landline", "Niue"); // auf keiner Seite
+            Check();
+            Assert.Empty(Results());
+
+            Check();
+            Select("Mobile", "Germany");
+            Press("lstCountry", Keys.Space);
+            Select("Mobile", "Antarctica"); // nur Festnetz
+            Check();
+            Assert.Empty(Results());
+            Assert.True(Field<Button>("btnSearch").Enabled);
+        }
+
+        [Fact]
         public void LoadComparesThePagesItGotWhenOneSiteIsDown()
         {
             IWebProxy stub = WebRequest.DefaultWebProxy;

@@ -581,7 +581,7 @@ namespace betamax
                     stringKeyClean = menu_auswahl.Key;
                     if (menu_auswahl.Key.EndsWith("2")) stringKeyClean = stringKeyClean.Replace("2", "").Trim();
                     if (source.Contains(stringKeyClean)) stringKeyFull = stringKeyClean;
-                    else stringKeyFull = stringKeyClean.Substring(0, 6);
+                    else stringKeyFull = stringKeyClean.Substring(0, Math.Min(6, stringKeyClean.Length));
                     String regex = String.Format(@"class=""column-country"">(<a\shref=""/cheap-calls-to-{0}"">)?{0}.*?column-rate"">.*?<", Regex.Escape(stringKeyFull));
 
                     //Get site rates
@@ -600,6 +600,13 @@ namespace betamax
                     {
                         container = Regex.Replace(container, @"(class\=""column\-country"">.*?mobile.*?column\-rate"">)(\d+(\.|\,)\d+)(.*)", "$2", RegexOptions.IgnoreCase | RegexOptions.Singleline).Trim();
                         //Extrahiere letzten Wert (Siehe 's' im Parameter)
+                    }
+
+                    // Kein Tarif für das Land: Anbieter nicht vergleichen
+                    if (!Regex.IsMatch(container, @"^(\d+(\.|\,)?\d+|free\*)$", RegexOptions.IgnoreCase))
+                    {
+                        webAdressklImg.Remove(url);
+                        break;
                     }
 
                     //Temp for Sortierung

@@ -133,6 +133,19 @@ namespace betamax.Tests
         }
 
         [Fact]
+        public void CheckTakesTheSelectionAfterAnotherCountrysCriterionWasDeleted()
+        {
+            Select("Landline", "Germany");
+            Press("lstCountry", Keys.Space);
+            Press("lstCountry", Keys.Delete);
+            Select("Landline", "France");
+            Check();
+
+            Assert.Equal(66, Results().Count);
+            Assert.All(Results(), line => Assert.EndsWith("/France/Landline)", line));
+        }
+
+        [Fact]
         public void F3AndCheckAgainStartANewSearch()
         {
             Select("Mobile", "Germany");

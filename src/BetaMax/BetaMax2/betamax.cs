@@ -566,8 +566,8 @@ namespace betamax
             btnSearch.Enabled = false;
             btnSearch.Name = "refresh";
 
-            // Aktuelle Auswahl übernehmen, sofern nichts storniert wurde
-            if (!storniert.ContainsKey(lstCountry.Text) && !storniert.ContainsValue(lstSort.Text) && !storniert.ContainsKey(lstCountry.Text + "2")) kriterien_hinzufugen();
+            // Aktuelle Auswahl übernehmen, sofern für das Land nichts storniert wurde
+            if (!storniert.ContainsKey(lstCountry.Text) && !storniert.ContainsKey(lstCountry.Text + "2")) kriterien_hinzufugen();
 
             for (int i = 0; i < ratesSite.Count; i++)
             {

@@ -133,6 +133,23 @@ namespace betamax.Tests
         }
 
         [Fact]
+        public void SpaceAfterDeleteAddsACriterionOnlyOnce()
+        {
+            Select("Landline", "Germany");
+            Press("lstCountry", Keys.Space);
+            Select("Mobile", "Germany");
+            Press("lstCountry", Keys.Space);
+            Select("Landline", "Germany");
+            Press("lstCountry", Keys.Delete);
+            Select("Mobile", "Germany");
+            Press("lstCountry", Keys.Space);
+            Check();
+
+            Assert.Equal(66, Results().Count);
+            Assert.All(Results(), line => Assert.EndsWith("/Germany/Mobile)", line));
+        }
+
+        [Fact]
         public void CheckTakesTheSelectionAfterAnotherCountrysCriterionWasDeleted()
         {
             Select("Landline", "Germany");

@@ -766,7 +766,7 @@ namespace betamax
         {
             pl = new SoundPlayer();
             pl.Stream = global::betamax.Properties.Resources.ResourceManager.GetStream("add");
-            if (!auswahlKriterien.ContainsKey(lstCountry.Text))
+            if (!auswahlKriterien.ContainsKey(lstCountry.Text) && !(auswahlKriterien.ContainsKey(lstCountry.Text + "2") && auswahlKriterien[lstCountry.Text + "2"].Equals(lstSort.Text)))
             {
                 auswahlKriterien.Add(lstCountry.Text, lstSort.Text);
                 pl.Play();

@@ -249,7 +249,7 @@ namespace betamax.Tests
                 return destination.Host == host ? new Uri("http://127.0.0.1:1") : stub.GetProxy(destination);
             }
 
-            public bool IsBypassed(Uri host)
+            public bool IsBypassed(Uri destination)
             {
                 return false;
             }

@@ -559,7 +559,7 @@ namespace betamax
             SortedList<double, string> sortliste = new SortedList<double, string>();
             SortedList<string, double> links = new SortedList<string, double>();
             List<string> sort2 = new List<string>();
-            List<string> webAdressklImg = new List<string>();
+            List<string> webAdressen = new List<string>();
 
             lstResult.Items.Clear();
             sort.Clear();
@@ -575,7 +575,7 @@ namespace betamax
 
                 // Äquivalente zur Vorwahl der Webseite extrahieren
                 url = Regex.Match(source, @"(?<=\:url""\scontent=""http\://.*?\.).*?(?=/)", RegexOptions.IgnoreCase).Value.Trim();
-                webAdressklImg.Add(url);
+                webAdressen.Add(url);
                 foreach (KeyValuePair<string, string> menu_auswahl in auswahlKriterien)
                 {
                     stringKeyClean = menu_auswahl.Key;
@@ -605,7 +605,7 @@ namespace betamax
                     // Kein Tarif für das Land: Anbieter nicht vergleichen
                     if (!Regex.IsMatch(container, @"^(\d+(\.|\,)?\d+|free\*)$", RegexOptions.IgnoreCase))
                     {
-                        webAdressklImg.Remove(url);
+                        webAdressen.Remove(url);
                         break;
                     }
 
@@ -617,7 +617,7 @@ namespace betamax
             }
 
             //Teilsummen der Tarife je Anbieter bilden
-            foreach (String stringAdressSite in webAdressklImg)
+            foreach (String stringAdressSite in webAdressen)
             {
                 foreach (KeyValuePair<String, String> STRING in sort)
                 {

@@ -619,12 +619,12 @@ namespace betamax
             //Teilsummen der Tarife je Anbieter bilden
             foreach (String stringAdressSite in webAdressen)
             {
-                foreach (KeyValuePair<String, String> STRING in sort)
+                foreach (KeyValuePair<String, String> sortierung in sort)
                 {
-                    if (STRING.Value.Equals(stringAdressSite) && !links.ContainsKey(stringAdressSite))
-                        links.Add(stringAdressSite, Double.Parse(STRING.Key.Split('|')[2]));
-                    else if (STRING.Value.Equals(stringAdressSite) && links.ContainsKey(stringAdressSite))
-                        links[stringAdressSite] = links[stringAdressSite] + Double.Parse(STRING.Key.Split('|')[2]);
+                    if (sortierung.Value.Equals(stringAdressSite) && !links.ContainsKey(stringAdressSite))
+                        links.Add(stringAdressSite, Double.Parse(sortierung.Key.Split('|')[2]));
+                    else if (sortierung.Value.Equals(stringAdressSite) && links.ContainsKey(stringAdressSite))
+                        links[stringAdressSite] = links[stringAdressSite] + Double.Parse(sortierung.Key.Split('|')[2]);
                 }
             }
 

@@ -541,9 +541,8 @@ namespace betamax
         {
             if (e.KeyCode == Keys.Return)
             {
-                String url = "http://";
-                String var = lstResult.Text.Substring(lstResult.Text.IndexOf("(") + 1);
-                Process.Start(url + var.Split('/')[0].Trim());
+                String details = lstResult.Text.Substring(lstResult.Text.IndexOf("(") + 1);
+                Process.Start("http://" + details.Split('/')[0].Trim());
             }
             else if (e.KeyCode == Keys.F3) new_search();
 

@@ -692,7 +692,7 @@ namespace betamax
         //Query for the website with calling charges, via Web Client      
         public void sites()
         {
-            System.Threading.Tasks.Parallel.Invoke(
+            Parallel.Invoke(
            () => this.ratesSite.Add(HttpUtility.HtmlDecode(new WebClient().DownloadString("http://12voip.com/calling_rates/all"))),
            () => this.ratesSite.Add(HttpUtility.HtmlDecode(new WebClient().DownloadString("http://actionvoip.com/calling_rates/all"))),
            () => this.ratesSite.Add(HttpUtility.HtmlDecode(new WebClient().DownloadString("http://bestvoipreselling.com/calling_rates/all"))),

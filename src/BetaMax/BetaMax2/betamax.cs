@@ -532,7 +532,7 @@ namespace betamax
         private void lstCountry_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.KeyCode == Keys.Return) vergleich();
-            else if (e.KeyCode == Keys.Space) kriterien_hinzufugen();
+            else if (e.KeyCode == Keys.Space) kriterien_hinzufuegen();
             else if (e.KeyCode == Keys.Delete) kriterien_loeschen();
             else if (e.KeyCode == Keys.F3) new_search();
         }
@@ -566,7 +566,7 @@ namespace betamax
             btnSearch.Name = "refresh";
 
             // Aktuelle Auswahl übernehmen, sofern für das Land nichts storniert wurde
-            if (!storniert.ContainsKey(lstCountry.Text) && !storniert.ContainsKey(lstCountry.Text + "2")) kriterien_hinzufugen();
+            if (!storniert.ContainsKey(lstCountry.Text) && !storniert.ContainsKey(lstCountry.Text + "2")) kriterien_hinzufuegen();
 
             for (int i = 0; i < ratesSite.Count; i++)
             {
@@ -761,7 +761,7 @@ namespace betamax
            () => this.ratesSite.Add(HttpUtility.HtmlDecode(new WebClient().DownloadString("http://voipsmash.com/calling_rates/all"))));
        }
 
-        private void kriterien_hinzufugen()
+        private void kriterien_hinzufuegen()
         {
             pl = new SoundPlayer();
             pl.Stream = global::betamax.Properties.Resources.ResourceManager.GetStream("add");
